@@ -1,0 +1,18 @@
+using RenviNex.Models;
+
+namespace RenviNex.Services;
+
+public interface ISignatureService
+{
+    Task SignDocumentAsync(
+        string inputPath,
+        string outputPath,
+        string thumbprint,
+        IReadOnlyList<SignatureRectangle> signatureRectangles,
+        string? signatureImagePath = null);
+
+    /// <summary>
+    /// The reason string comes with the flag so a refusal can be explained.
+    /// </summary>
+    Task<(bool canSign, string reason)> CanSignDocumentAsync(string inputPath);
+}
