@@ -67,7 +67,7 @@ public partial class App : Application
 
         _apiClient = new LicenseApiClient();
         string productPublicKey = EmbeddedLicenseKeysProvider.ProductPublicKeyPem;
-        var verifier = new JwtVerifier(() => Task.FromResult<string?>(productPublicKey));
+        var verifier = new JwtVerifier(productPublicKey);
         var storage = new LicenseStorage();
         var hardwareId = new HardwareIdProvider();
         LicenseService = new RenviNex.Services.Licensing.LicenseService(verifier, _apiClient, storage, hardwareId);

@@ -14,5 +14,5 @@ public interface ISignatureService
     /// <summary>
     /// The reason string comes with the flag so a refusal can be explained.
     /// </summary>
-    Task<(bool canSign, string reason)> CanSignDocumentAsync(string inputPath);
+    Task<(bool CanSign, string? Message)> CanSignDocumentAsync(string inputPath);
 }

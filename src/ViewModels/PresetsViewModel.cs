@@ -68,11 +68,11 @@ public class PresetsViewModel : ViewModelBase
     {
         var groupVm = new PresetGroupViewModel(
             group,
-            onSaveCurrent: SaveCurrentToGroup,
-            onEdit: EditGroup,
-            onRename: RenameGroup,
-            onDelete: DeleteGroup,
-            onSetActive: SetActiveGroup);
+            addPreset: SaveCurrentToGroup,
+            editGroup: EditGroup,
+            renameGroup: RenameGroup,
+            deleteGroup: DeleteGroup,
+            setAsActive: SetActiveGroup);
 
         // Presets are shown sorted by name ignoring case; SortPresets must use the same comparer
         // or the order would jump after an edit.
@@ -103,10 +103,10 @@ public class PresetsViewModel : ViewModelBase
         return new NamedPresetViewModel(
             preset,
             groupVm,
-            onApply: ApplyPreset,
-            onUpdate: UpdatePresetPosition,
-            onDelete: vm => DeletePreset(vm, groupVm),
-            onEdit: EditPreset);
+            apply: ApplyPreset,
+            updatePosition: UpdatePresetPosition,
+            delete: vm => DeletePreset(vm, groupVm),
+            edit: EditPreset);
     }
 
     /// <summary>

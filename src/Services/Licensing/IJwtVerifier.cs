@@ -14,5 +14,5 @@ public interface IJwtVerifier
     LicenseClaims? TryVerify(string token);
 
     /// <summary>Reads claims without enforcing the token's time lifetime.</summary>
-    LicenseClaims TryReadIgnoringLifetime(string token);
+    LicenseClaims? TryReadIgnoringLifetime(string token);
 }

@@ -5,7 +5,7 @@ namespace RenviNex.Services.Licensing;
 /// </summary>
 public interface ILicenseStorage
 {
-    StoredLicense Load();
+    StoredLicense? Load();
     void Save(StoredLicense data);
     void Clear();
     /// <summary>

@@ -174,17 +174,17 @@ public sealed class JwtVerifier : IJwtVerifier {
 
         return new LicenseClaims(
             Jti: jti!,
-            Email: email,
+            Subject: email,
             Plan: plan,
             Seats: seats,
             Kind: kind,
-            Anon: anon,
+            Anonymous: anon,
             HwidAliasPrefix: alias,
-            LicenseeOrgName: licensee,
+            OrgName: licensee,
             IssuedAtUtc: iat,
-            ExpiresAtUtc: exp,
-            ValidUntilUtc: validUntil,
-            RawJwt: raw);
+            ExpiresAt: exp,
+            ValidUntil: validUntil,
+            RawToken: raw);
     }
 
     private static int ReadInt(JwtPayload payload, string key) {

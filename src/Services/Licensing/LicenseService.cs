@@ -34,7 +34,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
     private System.Timers.Timer? _timer;
 
     public event EventHandler<LicenseState>? StateChanged;
-    public event EventHandler<UpdateInfo?>? UpdateInfoReceived;
+    public event EventHandler<UpdateInfo>? UpdateInfoReceived;
 
     public UpdateInfo? LatestUpdate { get; private set; }
 
@@ -187,7 +187,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         if (result.Ok && result.Data is not null)
         {
             // Activé / Résultat OK : version courante valide.
-            stored.LastCheckAt = _clock.UtcNow;
+            stored.LastCheckAt = _clock.NowUtc;
             stored.LastCheckStatus = LicenseStatus.Activated;
             if (result.Data.ServerTime is long st)
             {
@@ -253,7 +253,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
                 _storage.Clear();
                 return Transition(LicenseState.Fresh());
             }
-            stored.LastCheckAt = _clock.UtcNow;
+            stored.LastCheckAt = _clock.NowUtc;
             stored.LastCheckStatus = mapped.Value;
             _storage.Save(stored);
             return Transition(new LicenseState(mapped.Value, claims, null, null, stored.LastCheckAt, result.ErrorMessage));
@@ -290,7 +290,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
     internal LicenseState OfflineState(StoredLicense stored, LicenseClaims claims,
         string? msg, OfflineCause cause)
     {
-        var now = _clock.UtcNow;
+        var now = _clock.NowUtc;
 
         // Clock recul : refus immédiat
         var refTime = stored.LastServerTime ?? stored.LastCheckAt;
@@ -423,7 +423,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
             Jti = claims.Jti,
             MachineId = machineId,
             HwidHash = HwidHash,
-            LastCheckAt = _clock.UtcNow,
+            LastCheckAt = _clock.NowUtc,
             LastCheckStatus = LicenseStatus.Activated
         };
         _storage.Save(stored);

@@ -54,6 +54,14 @@ public sealed class OfflineCountdownService : IDisposable
             _timer.Start();
         }
     }
+    /// <summary>Time left before the deadline on the wall clock; zero when disarmed or past.</summary>
+    public TimeSpan Remaining()
+    {
+        if (Deadline is not { } deadline) return TimeSpan.Zero;
+        var left = deadline - _systemClock.NowUtc;
+        return left > TimeSpan.Zero ? left : TimeSpan.Zero;
+    }
+
     public void Reset()
     {
         Deadline = null;

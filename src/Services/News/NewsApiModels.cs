@@ -19,6 +19,9 @@ public sealed class NewsFeedData
     [JsonPropertyName("seen_publication_id")]
     public string? SeenPublicationId { get; set; }
 
+    [JsonPropertyName("first_unseen_id")]
+    public string? FirstUnseenId { get; set; }
+
     [JsonPropertyName("server_time")]
     public string? ServerTime { get; set; }
 }

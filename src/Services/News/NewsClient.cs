@@ -10,15 +10,3 @@ public sealed record NewsPublication(
     string PublishedAt,
     string Html,
     bool Seen);
-
-/// <summary>The news feed: the unseen-badge state plus the list of
-/// publications. The camel-cased JSON keys are serverTime, hasUnseen,
-/// firstUnseenId, publications.</summary>
-public sealed record NewsFeedData(
-    string ServerTime,
-    bool HasUnseen,
-    string? FirstUnseenId,
-    IReadOnlyList<NewsPublication> Publications);
-
-/// <summary>Seen-mark response: {"seen":true}.</summary>
-public sealed record NewsSeenData(bool Seen);

@@ -45,9 +45,9 @@ namespace RenviNex.ViewModels.Licensing
         public OfflineMilestone Milestone { get; }
 
         public string Title =>
-            Milestone == OfflineMilestone.FiveMinutes ? "Déconnexion imminente" : "Bientôt hors-ligne";
+            Milestone == OfflineMilestone.Day1 ? "Déconnexion imminente" : "Bientôt hors-ligne";
 
-        public string Message => Milestone == OfflineMilestone.FiveMinutes
+        public string Message => Milestone == OfflineMilestone.Day1
             ? "RenviNex va se fermer très bientôt faute de connexion. Si vous avez un travail " +
               "en cours, signez-le dès maintenant : à l'échéance, l'application se ferme sans " +
               "rien enregistrer."
