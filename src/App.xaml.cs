@@ -34,6 +34,7 @@ public partial class App : Application
     private UpdateService? _updateService;
     private OfflineCountdownService? _offlineCountdown;
     private OfflineCountdownDialog? _milestoneDialog;
+    private OfflineMilestone _shownMilestone = OfflineMilestone.None;
 
     /// <summary>
     /// The library licence and theme are applied before any window or control is created.
@@ -144,7 +145,9 @@ public partial class App : Application
                 return;
         }
 
-        // Any status other than grace stops the countdown and removes the warning.
+        // Any status other than grace stops the countdown and removes the warning; a later grace
+        // shows its warnings again.
+        _shownMilestone = OfflineMilestone.None;
         _offlineCountdown.Reset();
         CloseMilestoneDialog();
     }
@@ -155,9 +158,12 @@ public partial class App : Application
         {
             switch (milestone)
             {
-                // Only Day7 and Day1 show a warning. Day15 and None are ignored.
+                // Only Day7 and Day1 show a warning, once each while the grace lasts: the service
+                // raises the milestone again on every tick. Day15 and None are ignored.
                 case OfflineMilestone.Day7:
                 case OfflineMilestone.Day1:
+                    if (milestone == _shownMilestone) return;
+                    _shownMilestone = milestone;
                     ShowMilestoneDialog(milestone);
                     return;
                 case OfflineMilestone.Expired:

@@ -61,7 +61,7 @@ public class ParagraphBlockV3
     public double Width { get; set; } = 276;
     public double Height { get; set; } = 76;
     public double LineSpacing { get; set; } = 1.3;
-    public double DefaultFontSize { get; set; } = 16;
+    public double DefaultFontSize { get; set; } = 22;
     public ParagraphAlign TextAlign { get; set; } = ParagraphAlign.Left;
 
     public List<RichTextRun> Runs { get; set; } =

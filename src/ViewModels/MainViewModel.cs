@@ -889,7 +889,7 @@ namespace RenviNex.ViewModels
                     OffsetY = 14.17,
                     Width = defaultW,
                     Height = defaultH,
-                    PageNumber = page
+                    PageNumber = page + 1
                 };
             }
             
@@ -997,7 +997,7 @@ namespace RenviNex.ViewModels
             
             foreach (var kvp in doc.Session.SignatureRectangles)
             {
-                if (kvp.Key != sourceRect.PageNumber)
+                if (kvp.Value != sourceRect)
                 {
                     // Only pages already holding a rectangle are updated. No rectangle is created
                     // for pages outside the group rule.

@@ -304,13 +304,13 @@ public class PresetsViewModel : ViewModelBase
             return;
 
         var result = dlg.Result;
-        // MultiPageRule is not copied from the dialog result here, unlike in EditGroup.
         var group = new LayoutGroup
         {
             Name = result.Name,
             DefaultAnchor = result.DefaultAnchor,
             IndexRule = result.IndexRule,
-            SignatureId = result.SignatureId
+            SignatureId = result.SignatureId,
+            MultiPageRule = result.MultiPageRule
         };
 
         _groupService.AddGroup(group);

@@ -138,6 +138,7 @@ namespace Syncfusion.Pdf.Security
         {
             var signerCert = certificates.FirstOrDefault()
                 ?? throw new InvalidOperationException("Le certificat du signataire est requis.");
+            stream.Position = 0;
             byte[] digest = SHA256.HashData(stream);
 
             var attributes = new AsnWriter(AsnEncodingRules.DER);
