@@ -30,15 +30,16 @@ public sealed class LicenseStorage : ILicenseStorage
     private readonly string _path = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenviNex", "license.json");
 
-    private sealed record Envelope(JsonElement Data, string Digest);
+    /// <summary>The licence is kept as JSON text, so its digest does not depend on how the file is re-encoded.</summary>
+    private sealed record Envelope(string Data, string Digest);
 
     public StoredLicense? Load()
-        => ReadEnvelope() is { } envelope ? envelope.Data.Deserialize<StoredLicense>() : null;
+        => ReadEnvelope() is { } envelope ? JsonSerializer.Deserialize<StoredLicense>(envelope.Data) : null;
 
     public void Save(StoredLicense data)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        var json = JsonSerializer.SerializeToElement(data);
+        var json = JsonSerializer.Serialize(data);
         File.WriteAllText(_path, JsonSerializer.Serialize(new Envelope(json, Digest(json))));
     }
 
@@ -64,7 +65,9 @@ public sealed class LicenseStorage : ILicenseStorage
     {
         try
         {
-            return ReadEnvelope()?.Data.GetProperty(nameof(StoredLicense.Token)).GetString();
+            return ReadEnvelope() is { } envelope
+                ? JsonDocument.Parse(envelope.Data).RootElement.GetProperty(nameof(StoredLicense.Token)).GetString()
+                : null;
         }
         catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
         {
@@ -75,8 +78,8 @@ public sealed class LicenseStorage : ILicenseStorage
     private Envelope? ReadEnvelope()
         => File.Exists(_path) ? JsonSerializer.Deserialize<Envelope>(File.ReadAllText(_path)) : null;
 
-    private static string Digest(JsonElement data)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(data.GetRawText())));
+    private static string Digest(string data)
+        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(data)));
 }
 
 /// <summary>Tells a lost local network from an unreachable server after a failed call.</summary>
