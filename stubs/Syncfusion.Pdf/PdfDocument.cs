@@ -178,9 +178,9 @@ namespace Syncfusion.Pdf.Graphics
         Helvetica
     }
 
+    /// <summary>Every family is drawn with the sans-serif font the resolver finds.</summary>
     public class PdfStandardFont(PdfFontFamily fontFamily, float size)
     {
-        public PdfFontFamily FontFamily { get; } = fontFamily;
         public float Size { get; } = size;
     }
 

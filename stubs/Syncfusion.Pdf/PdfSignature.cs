@@ -75,20 +75,16 @@ namespace Syncfusion.Pdf.Security
         private List<X509Certificate2> _certificates = [];
 
         /// <summary>
-        /// The certificate argument is not used: the signature value always comes from the signer
-        /// given to <see cref="AddExternalSigner"/>.
+        /// The certificate, field name and time are not used: the signature value always comes from
+        /// the signer given to <see cref="AddExternalSigner"/>, and PDFsharp names and dates the field.
         /// </summary>
         public PdfSignature(PdfLoadedDocument document, PdfPageBase page, X509Certificate2? certificate, string signatureName, DateTime signingTime)
         {
             Page = page;
-            SignatureName = signatureName;
-            SigningTime = signingTime;
             document.Signature = this;
         }
 
         internal PdfPageBase Page { get; }
-        public string SignatureName { get; }
-        public DateTime SigningTime { get; }
         public string? SignedName { get; set; }
 
         /// <summary>Field bounds on its page, top-left origin in points.</summary>
