@@ -48,14 +48,7 @@ public sealed class PdfRenderService : IPdfRenderService
             return data.ToArray();
         });
 
-        using var stream = new MemoryStream(png);
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.StreamSource = stream;
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.EndInit();
-        image.Freeze();
-        return image;
+        return PngBitmap.ToFrozenBitmap(png);
     }
 
     public PageLayout GetPageLayout(int pageIndex) => _layouts[pageIndex];

@@ -264,18 +264,6 @@ public static class SignatureTemplateRenderer
         string signerName = "Prénom NOM",
         string signDate = "")
     {
-        var bytes = Render(template, widthPx, heightPx, signerName, signDate);
-        using var stream = new MemoryStream(bytes);
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.StreamSource = stream;
-        // OnLoad reads the whole stream during EndInit, so the image stays valid after the using
-        // block disposes the stream.
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.EndInit();
-        // Freezing makes the bitmap immutable and usable from threads other than the one that
-        // created it.
-        image.Freeze();
-        return image;
+        return PngBitmap.ToFrozenBitmap(Render(template, widthPx, heightPx, signerName, signDate));
     }
 }

@@ -359,16 +359,6 @@ public static class SignatureTemplateRendererV3
         SignatureTemplateV3 template, int widthPx, int heightPx,
         string signerName = "Prénom NOM", string signDate = "", string signTime = "")
     {
-        var bytes = Render(template, widthPx, heightPx, signerName, signDate, signTime);
-        using var stream = new MemoryStream(bytes);
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.StreamSource = stream;
-        // OnLoad reads everything before the stream is disposed, and Freeze allows use from other
-        // threads.
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.EndInit();
-        image.Freeze();
-        return image;
+        return PngBitmap.ToFrozenBitmap(Render(template, widthPx, heightPx, signerName, signDate, signTime));
     }
 }

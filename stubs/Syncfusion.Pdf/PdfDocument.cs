@@ -179,9 +179,11 @@ namespace Syncfusion.Pdf.Graphics
     }
 
     /// <summary>Every family is drawn with the sans-serif font the resolver finds.</summary>
-    public class PdfStandardFont(PdfFontFamily fontFamily, float size)
+    public class PdfStandardFont
     {
-        public float Size { get; } = size;
+        public PdfStandardFont(PdfFontFamily fontFamily, float size) => Size = size;
+
+        public float Size { get; }
     }
 
     public class PdfBrush
