@@ -16,8 +16,7 @@ public class LayoutGroupService : ILayoutGroupService
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
 
-    private readonly string _filePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenviNex", "layout_groups.json");
+    private readonly string _filePath = Path.Combine(SettingsService.DefaultAppDataDir, "layout_groups.json");
 
     public List<LayoutGroup> LoadGroups()
     {

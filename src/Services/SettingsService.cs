@@ -11,7 +11,7 @@ namespace RenviNex.Services
     /// </summary>
     public class SettingsService : ISettingsService
     {
-        private static readonly string DefaultAppDataDir = Path.Combine(
+        internal static readonly string DefaultAppDataDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "RenviNex");
         /// <summary>

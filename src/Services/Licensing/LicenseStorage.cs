@@ -27,8 +27,7 @@ public sealed class StoredLicense
 /// </summary>
 public sealed class LicenseStorage : ILicenseStorage
 {
-    private readonly string _path = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenviNex", "license.json");
+    private readonly string _path = Path.Combine(SettingsService.DefaultAppDataDir, "license.json");
 
     /// <summary>The licence is kept as JSON text, so its digest does not depend on how the file is re-encoded.</summary>
     private sealed record Envelope(string Data, string Digest);
