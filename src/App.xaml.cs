@@ -51,6 +51,9 @@ public partial class App : Application
 
         if (!WebView2Discovery.IsRuntimeAvailable())
         {
+            // The message is the app's first window: closing it must not end the app with code 0
+            // before the Shutdown below.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             WebView2Discovery.ShowMissingRuntimeDialog();
             // Exit code 3 marks a missing WebView2 runtime.
             Shutdown(exitCode: 3);

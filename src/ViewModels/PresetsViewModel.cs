@@ -54,14 +54,21 @@ public class PresetsViewModel : ViewModelBase
 
     public void Reload()
     {
+        var activeId = _activeGroup?.Model.Id;
         Groups.Clear();
         foreach (var group in _groupService.LoadGroups())
             Groups.Add(BuildGroupVm(group));
 
-        // Keeps the current active group on reload; only when none is set does the first group
-        // become active. An empty list leaves ActiveGroup null.
-        if (Groups.Count > 0 && _activeGroup == null)
-            SetActiveGroup(Groups[0]);
+        // The group that was active stays active, found again by its Id among the new objects;
+        // else the first group becomes active. An empty list leaves ActiveGroup null.
+        var active = Groups.FirstOrDefault(g => g.Model.Id == activeId) ?? Groups.FirstOrDefault();
+        if (active != null)
+            SetActiveGroup(active);
+        else if (_activeGroup != null)
+        {
+            ActiveGroup = null;
+            OnRebuildGroups?.Invoke();
+        }
     }
 
     private PresetGroupViewModel BuildGroupVm(LayoutGroup group)
@@ -232,7 +239,7 @@ public class PresetsViewModel : ViewModelBase
             }
         }
 
-        groupVm.Model.Name = result.Name;
+        groupVm.Name = result.Name;
         groupVm.Model.DefaultAnchor = result.DefaultAnchor;
         groupVm.Model.IndexRule = result.IndexRule;
         groupVm.Model.SignatureId = result.SignatureId;

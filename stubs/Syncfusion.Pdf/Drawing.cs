@@ -12,11 +12,11 @@ namespace Syncfusion.Drawing
 
 namespace Syncfusion.Licensing
 {
-    /// <summary>Keeps the key it is given; nothing in this replacement depends on it.</summary>
+    /// <summary>Takes the key it is given; nothing in this replacement depends on it.</summary>
     public static class SyncfusionLicenseProvider
     {
-        public static string? LicenseKey { get; private set; }
-
-        public static void RegisterLicense(string licenseKey) => LicenseKey = licenseKey;
+        public static void RegisterLicense(string licenseKey)
+        {
+        }
     }
 }

@@ -12,11 +12,7 @@ namespace Wpf.Ui.Controls
 
     public enum WindowBackdropType
     {
-        None,
-        Auto,
-        Mica,
-        Acrylic,
-        Tabbed
+        Mica
     }
 }
 
@@ -24,10 +20,8 @@ namespace Wpf.Ui.Appearance
 {
     public enum ApplicationTheme
     {
-        Unknown,
         Light,
-        Dark,
-        HighContrast
+        Dark
     }
 
     public static class ApplicationThemeManager

@@ -95,4 +95,37 @@ public class LayoutGroupTests
         Assert.Equal((AnchorCorner.TopLeft, 30d, 40d, 150d, 50d), (docA.Anchor, docA.OffsetX, docA.OffsetY, docA.Width, docA.Height));
         service.DeleteAll();
     }
+
+    [Fact]
+    public async Task ReloadKeepsTheActiveGroupByIdAndPlacementFollowsIt()
+    {
+        var service = new LayoutGroupService();
+        service.DeleteAll();
+        service.AddGroup(new LayoutGroup { Name = "Toutes" });
+        var last = new LayoutGroup { Name = "Dernière", MultiPageRule = new MultiPageRule { Mode = PageSelectionMode.SinglePage, Reference = PageReference.FromEnd } };
+        service.AddGroup(last);
+        var vm = new MainViewModel(() => new PdfRenderService(), new SignatureService(new CertificateService()),
+            new CertificateService(), service, new SettingsService());
+        await vm.OpenDocumentAsync(TestFiles.MakePdf(Path.Combine(TestEnvironment.NewFolder(), "three.pdf"), 3));
+        var presets = vm.PresetsViewModel;
+        presets.Groups[1].SetAsActiveCommand.Execute(null);
+
+        presets.Reload();
+        Assert.Same(presets.Groups[1], presets.ActiveGroup);
+        Assert.True(presets.ActiveGroup!.IsActive);
+        Assert.Equal(2, Assert.Single(vm.SignatureRectangles).Key);
+
+        service.DeleteGroup(last.Id);
+        presets.Reload();
+        Assert.Same(presets.Groups[0], presets.ActiveGroup);
+        Assert.Equal(3, vm.SignatureRectangles.Count);
+
+        service.AddGroup(last);
+        presets.Reload();
+        presets.Groups[1].SetAsActiveCommand.Execute(null);
+        service.DeleteAll();
+        presets.Reload();
+        Assert.Null(presets.ActiveGroup);
+        Assert.Equal(3, vm.SignatureRectangles.Count);
+    }
 }

@@ -17,6 +17,10 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
+        // Windows does not follow HOME: the tests would reach the real licence, settings, presets
+        // and certificate store there.
+        if (OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("The tests run on Linux only: on Windows they would change the user's real licence, settings, presets and certificate store.");
         // GetFolderPath gives "" for a folder that does not exist yet.
         var dataHome = Path.Combine(Home, ".local", "share");
         Directory.CreateDirectory(dataHome);
