@@ -6,7 +6,8 @@ namespace RenviNex.Tests;
 
 public class DocumentTests
 {
-    private static MainViewModel NewMainViewModel(ILayoutGroupService groups) => new(
+    /// <summary>The main view model over the real services, without a licence service.</summary>
+    internal static MainViewModel NewMainViewModel(ILayoutGroupService groups) => new(
         () => new PdfRenderService(),
         new SignatureService(new CertificateService()),
         new CertificateService(),

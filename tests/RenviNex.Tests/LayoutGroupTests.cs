@@ -84,8 +84,7 @@ public class LayoutGroupTests
             Presets = [presetA, new NamedPreset { Name = "B", Rect = new RectangleData(AnchorCorner.BottomLeft, 5, 5, 90, 30) }]
         });
         var dir = TestEnvironment.NewFolder();
-        var vm = new MainViewModel(() => new PdfRenderService(), new SignatureService(new CertificateService()),
-            new CertificateService(), service, new SettingsService());
+        var vm = DocumentTests.NewMainViewModel(service);
 
         foreach (var name in new[] { "x-A.pdf", "y-B.pdf", "z-C.pdf" })
             await vm.OpenDocumentAsync(TestFiles.MakePdf(Path.Combine(dir, name), 1));
@@ -104,8 +103,7 @@ public class LayoutGroupTests
         service.AddGroup(new LayoutGroup { Name = "Toutes" });
         var last = new LayoutGroup { Name = "Dernière", MultiPageRule = new MultiPageRule { Mode = PageSelectionMode.SinglePage, Reference = PageReference.FromEnd } };
         service.AddGroup(last);
-        var vm = new MainViewModel(() => new PdfRenderService(), new SignatureService(new CertificateService()),
-            new CertificateService(), service, new SettingsService());
+        var vm = DocumentTests.NewMainViewModel(service);
         await vm.OpenDocumentAsync(TestFiles.MakePdf(Path.Combine(TestEnvironment.NewFolder(), "three.pdf"), 3));
         var presets = vm.PresetsViewModel;
         presets.Groups[1].SetAsActiveCommand.Execute(null);
