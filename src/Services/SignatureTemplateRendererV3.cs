@@ -189,7 +189,8 @@ public static class SignatureTemplateRendererV3
                 maxFont = Math.Max(maxFont, fs);
             }
             // Line height is the largest font on the line times LineSpacing; a 12 px and 18 px mix
-            // with spacing 1.2 gives 21.6 px.
+            // with spacing 1.2 gives 21.6 px. An empty line takes the block's default size.
+            if (line.Count == 0) maxFont = (float)block.DefaultFontSize * scaleY;
             float lineH = maxFont * (float)block.LineSpacing;
             lineLineHeights.Add(lineH);
             totalLineHeight += lineH;
@@ -211,10 +212,12 @@ public static class SignatureTemplateRendererV3
                 if (string.IsNullOrEmpty(run.Text)) continue;
                 string content = SubstitutePlaceholders(run.Text, signerName, signDate, signTime);
                 float fontSize = run.FontSize > 0 ? (float)run.FontSize * scaleY : (float)block.DefaultFontSize * scaleY;
-                // Width is measured with the default typeface while drawing uses the fallback
-                // family with bold and italic, so the measured width can differ from what is
-                // drawn.
-                using var font = new SKFont(SKTypeface.Default, fontSize);
+                // Width is measured with the same family, weight and slant as the run is drawn.
+                var typeface = SKTypeface.FromFamilyName(FallbackFont,
+                    run.Bold ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal,
+                    SKFontStyleWidth.Normal,
+                    run.Italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
+                using var font = new SKFont(typeface, fontSize);
                 lineWidth += font.MeasureText(content);
             }
 

@@ -32,6 +32,8 @@ namespace RenviNex.ViewModels
         private bool _disposed;
         private string _toastMessage = "";
         private bool _isToastVisible;
+        private int _toastVersion;
+        private int _renderVersion;
         private const double PtsToPixels = 96.0 / 72.0;
 
         public string AppVersion => AppConstants.Version;
@@ -178,12 +180,13 @@ namespace RenviNex.ViewModels
 
         public async Task ShowToastAsync(string message, int durationMs = 3000)
         {
+            var version = ++_toastVersion;
             ToastMessage = message;
             IsToastVisible = true;
-            // Toasts overlap without cancellation, so an earlier toast's timer can hide a newer
-            // message early.
+            // Only the latest toast's timer hides it; an earlier toast's timer leaves a newer
+            // message shown.
             await Task.Delay(durationMs);
-            IsToastVisible = false;
+            if (version == _toastVersion) IsToastVisible = false;
         }
 
         private async Task OpenAsync()
@@ -732,18 +735,22 @@ namespace RenviNex.ViewModels
             var rs = doc.Session.RenderService;
             if (!rs.IsDocumentOpen) return;
             
+            // Only the latest render shows its page and clears the loading flag, so a slower
+            // earlier render cannot overwrite it.
+            var version = ++_renderVersion;
             try
             {
                 IsLoading = true;
                 var dpi = (float)(96 * _zoom);
                 var bitmap = await rs.RenderPageAsync(_currentPageIndex, dpi);
+                if (version != _renderVersion) return;
                 CurrentPageImage = bitmap;
                 var layout = rs.GetPageLayout(_currentPageIndex);
                 DimensionInfo = $"{layout.WidthMm} x {layout.HeightMm} mm";
                 OnPropertyChanged(nameof(CurrentSignatureRectangle));
             }
             catch (Exception ex) { StatusMessage = $"Erreur de rendu : {ex.Message}"; }
-            finally { IsLoading = false; }
+            finally { if (version == _renderVersion) IsLoading = false; }
         }
         
         private void UpdatePageInfo() => PageInfo = HasDocument ? $"{_currentPageIndex + 1} / {TotalPages}" : "0 / 0";

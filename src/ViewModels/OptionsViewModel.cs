@@ -243,7 +243,7 @@ public class OptionsViewModel : ViewModelBase
         // HasChanges stays false.
         LoadSettings();
         // Runs after LoadSettings; selecting the saved certificate sets HasChanges, which
-        // RefreshCertificates then clears.
+        // RefreshCertificates then sets back to false.
         RefreshCertificates();
     }
 
@@ -262,17 +262,18 @@ public class OptionsViewModel : ViewModelBase
 
     private void RefreshCertificates()
     {
+        // The certificate being chosen, else the saved one, is selected again after the refresh.
+        var saved = _selectedCertificate?.Thumbprint ?? _settingsService.Current.CertificateThumbprint;
+        var hadChanges = HasChanges;
         Certificates.Clear();
         foreach (var cert in _certificateService.GetAvailableCertificates())
             Certificates.Add(cert);
 
-        var saved = _settingsService.Current.CertificateThumbprint;
         if (!string.IsNullOrEmpty(saved))
             SelectedCertificate = Certificates.FirstOrDefault(c => c.Thumbprint == saved);
 
-        // A refresh is not a user edit, so the dirty flag is cleared even though the selection may
-        // have changed.
-        HasChanges = false;
+        // A refresh is not a user edit, so the dirty flag goes back to what it was before it.
+        HasChanges = hadChanges;
     }
 
     private void BrowseCustomDirectory()

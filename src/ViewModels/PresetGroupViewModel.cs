@@ -17,8 +17,8 @@ public class NamedPresetViewModel : ViewModelBase
     public string Name
     {
         get => _name;
-        // The model is only updated when the name actually changes.
-        set { if (SetProperty(ref _name, value)) Model.Name = value; }
+        // The model is only updated when the name actually changes; the label shows the name.
+        set { if (SetProperty(ref _name, value)) { Model.Name = value; OnPropertyChanged(nameof(DisplayLabel)); } }
     }
 
     public AnchorCorner Anchor => Model.Rect.Anchor;

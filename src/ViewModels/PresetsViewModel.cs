@@ -143,10 +143,10 @@ public class PresetsViewModel : ViewModelBase
             return;
         }
 
-        // The model rect is replaced by the rect the host returns, then persisted; the display is
-        // not refreshed here.
+        // The model rect is replaced by the rect the host returns, persisted, then shown.
         vm.Model.Rect = current;
         _groupService.UpdatePresetInGroup(vm.Parent.Model.Id, vm.Model);
+        vm.RefreshDisplay();
     }
 
     private void DeletePreset(NamedPresetViewModel vm, PresetGroupViewModel groupVm)

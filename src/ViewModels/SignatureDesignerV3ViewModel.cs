@@ -441,12 +441,11 @@ public class SignatureDesignerV3ViewModel : ViewModelBase
 
     private void ClampAllBlocks()
     {
+        // The display size is recomputed before the image position is clamped, because the clamp
+        // bounds depend on the new size.
+        RecalculateImageDisplaySize();
         ClampImagePosition();
         ClampParagraphPosition();
-        // The display size is recomputed after the image position is clamped, so that clamp still
-        // uses the old size. A shrinking canvas can leave the image past the edge until the next
-        // clamp.
-        RecalculateImageDisplaySize();
     }
 
     // ── Image Detection ──────────────────────────────────────────────────────
@@ -468,6 +467,7 @@ public class SignatureDesignerV3ViewModel : ViewModelBase
             {
                 _template.ImageBlock.NativeAspectRatio = (double)bmp.PixelWidth / bmp.PixelHeight;
                 RecalculateImageDisplaySize();
+                ClampImagePosition();
             }
         }
         catch { /* ignore */ }

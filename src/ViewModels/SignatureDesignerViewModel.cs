@@ -29,13 +29,13 @@ public class SignatureDesignerViewModel : ViewModelBase
     public bool WhiteBackground
     {
         get => _template.WhiteBackground;
-        set { if (_template.WhiteBackground != value) { _template.WhiteBackground = value; OnPropertyChanged(); RefreshPreview(); } }
+        set { if (_template.WhiteBackground != value) { _template.WhiteBackground = value; OnPropertyChanged(); OnPropertyChanged(nameof(TransparentBackground)); RefreshPreview(); } }
     }
 
     public bool TransparentBackground
     {
         // Derived view of WhiteBackground; setting it routes through that setter, which raises
-        // change and refresh only when the value actually flips.
+        // both changes and the refresh only when the value actually flips.
         get => !_template.WhiteBackground;
         set => WhiteBackground = !value;
     }

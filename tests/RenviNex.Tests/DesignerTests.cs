@@ -49,6 +49,11 @@ public class DesignerTests
         // Above and below the paragraph block, clear of the rounded border's corners.
         Assert.Equal(0, DarkPixels(plain, 50, 8, 550, top - 2) + DarkPixels(plain, 50, bottom + 2, 550, 192));
 
+        // An empty line between two lines keeps its height: "BBBB" sits two lines below "A".
+        template.ParagraphBlock.Runs = [new() { Text = "A\n\nBBBB" }];
+        using var blankLine = SKBitmap.Decode(SignatureTemplateRendererV3.Render(template, 600, 200));
+        Assert.True(DarkPixels(blankLine, 50, 140, 550, 190) > 50);
+
         var image = Path.Combine(TestEnvironment.NewFolder(), "logo.png");
         using (var red = new SKBitmap(40, 40))
         {
