@@ -213,11 +213,7 @@ public static class SignatureTemplateRendererV3
                 string content = SubstitutePlaceholders(run.Text, signerName, signDate, signTime);
                 float fontSize = run.FontSize > 0 ? (float)run.FontSize * scaleY : (float)block.DefaultFontSize * scaleY;
                 // Width is measured with the same family, weight and slant as the run is drawn.
-                var typeface = SKTypeface.FromFamilyName(FallbackFont,
-                    run.Bold ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal,
-                    SKFontStyleWidth.Normal,
-                    run.Italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
-                using var font = new SKFont(typeface, fontSize);
+                using var font = new SKFont(RunTypeface(run), fontSize);
                 lineWidth += font.MeasureText(content);
             }
 
@@ -246,12 +242,7 @@ public static class SignatureTemplateRendererV3
                     ? (float)run.FontSize * scaleY
                     : (float)block.DefaultFontSize * scaleY;
 
-                var typeface = SKTypeface.FromFamilyName(FallbackFont,
-                    run.Bold ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal,
-                    SKFontStyleWidth.Normal,
-                    run.Italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
-
-                using var font = new SKFont(typeface, fontSize);
+                using var font = new SKFont(RunTypeface(run), fontSize);
                 using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
 
                 // Scale down if text exceeds remaining width
@@ -291,6 +282,11 @@ public static class SignatureTemplateRendererV3
             startY += lineH;
         }
     }
+
+    private static SKTypeface RunTypeface(RichTextRun run) => SKTypeface.FromFamilyName(FallbackFont,
+        run.Bold ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal,
+        SKFontStyleWidth.Normal,
+        run.Italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
 
     /// <summary>
     /// Splits the run list into lines at "\n" boundaries.
