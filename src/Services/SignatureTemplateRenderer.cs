@@ -28,14 +28,13 @@ public static class SignatureTemplateRenderer
         if (string.IsNullOrEmpty(signDate))
             signDate = DateTime.Now.ToString("dd MM yyyy");
 
-        var tmpl = template;
-        var canvasW = (float)tmpl.CanvasWidth;
-        var canvasH = (float)tmpl.CanvasHeight;
+        var canvasW = (float)template.CanvasWidth;
+        var canvasH = (float)template.CanvasHeight;
 
         // Scale factors are independent per axis, so a 200x100 template rendered at 400x100 gives
         // scaleX 2 and scaleY 1 and block rectangles stretch horizontally.
-        var scaleX = (float)widthPx / canvasW;
-        var scaleY = (float)heightPx / canvasH;
+        var scaleX = widthPx / canvasW;
+        var scaleY = heightPx / canvasH;
         // The smaller scale drives stroke widths, corner radii and label size so they never grow
         // past what the tighter axis allows; 400x100 from 200x100 gives minScale 1.
         var minScale = Math.Min(scaleX, scaleY);
@@ -45,28 +44,28 @@ public static class SignatureTemplateRenderer
         using var bitmap = new SKBitmap(widthPx, heightPx, SKColorType.Rgba8888, SKAlphaType.Premul);
         using var canvas = new SKCanvas(bitmap);
 
-        canvas.Clear(tmpl.WhiteBackground ? SKColors.White : SKColors.Transparent);
+        canvas.Clear(template.WhiteBackground ? SKColors.White : SKColors.Transparent);
 
         // Background / border
-        if (tmpl.ShowBorder)
+        if (template.ShowBorder)
         {
             SKColor borderColor = SKColors.Black;
-            if (SKColor.TryParse(tmpl.BorderColorHex, out var parsed))
+            if (SKColor.TryParse(template.BorderColorHex, out var parsed))
                 borderColor = parsed;
 
             using var borderPaint = new SKPaint
             {
                 Color = borderColor,
                 Style = SKPaintStyle.Stroke,
-                StrokeWidth = Math.Max(1f, (float)tmpl.BorderThickness * minScale),
+                StrokeWidth = Math.Max(1f, (float)template.BorderThickness * minScale),
                 IsAntialias = true
             };
             // A stroke is centred on its path, so insetting by half the width keeps the whole
             // border inside the bitmap; a 4 px stroke is drawn on a rect starting at 2 px and 4 px
             // narrower.
             var inset = borderPaint.StrokeWidth / 2f;
-            var rx = (float)tmpl.CornerRadius * minScale;
-            var ry = (float)tmpl.CornerRadius * minScale;
+            var rx = (float)template.CornerRadius * minScale;
+            var ry = (float)template.CornerRadius * minScale;
             canvas.DrawRoundRect(
                 SKRect.Create(inset, inset, widthPx - borderPaint.StrokeWidth, heightPx - borderPaint.StrokeWidth),
                 rx, ry, borderPaint);
@@ -77,29 +76,29 @@ public static class SignatureTemplateRenderer
 
         // Each visible block is queued as a closure with its ZIndex so the drawing order follows
         // ZIndex rather than the fixed order of these checks.
-        if (tmpl.PfxBlock.IsVisible)
+        if (template.PfxBlock.IsVisible)
         {
-            blocks.Add((tmpl.PfxBlock.ZIndex, () =>
-                DrawPfxBlock(canvas, tmpl, tmpl.PfxBlock, scaleX, scaleY, minScale)));
+            blocks.Add((template.PfxBlock.ZIndex, () =>
+                DrawPfxBlock(canvas, template, template.PfxBlock, scaleX, scaleY, minScale)));
         }
 
         // The picture is only queued when its file exists, so a missing or moved image silently
         // leaves that block empty.
-        if (tmpl.ImageBlock.IsVisible && !string.IsNullOrEmpty(tmpl.ImagePath) && File.Exists(tmpl.ImagePath))
+        if (template.ImageBlock.IsVisible && !string.IsNullOrEmpty(template.ImagePath) && File.Exists(template.ImagePath))
         {
             // The path is captured into a local before the closure is built so the lambda draws
             // with the value read at this point.
-            var imgPath = tmpl.ImagePath;
-            blocks.Add((tmpl.ImageBlock.ZIndex, () =>
-                DrawImageBlock(canvas, imgPath, tmpl.ImageBlock, scaleX, scaleY)));
+            var imgPath = template.ImagePath;
+            blocks.Add((template.ImageBlock.ZIndex, () =>
+                DrawImageBlock(canvas, imgPath, template.ImageBlock, scaleX, scaleY)));
         }
 
         // With no text lines the block is skipped, which also keeps DrawTextBlock from dividing by
         // a zero line count.
-        if (tmpl.TextBlock.IsVisible && tmpl.TextLines.Count > 0)
+        if (template.TextBlock.IsVisible && template.TextLines.Count > 0)
         {
-            blocks.Add((tmpl.TextBlock.ZIndex, () =>
-                DrawTextBlock(canvas, tmpl, tmpl.TextBlock, scaleX, scaleY, signerName, signDate)));
+            blocks.Add((template.TextBlock.ZIndex, () =>
+                DrawTextBlock(canvas, template, template.TextBlock, scaleX, scaleY, signerName, signDate)));
         }
 
         // OrderBy is a stable sort, so blocks with equal ZIndex keep the order certificate box,

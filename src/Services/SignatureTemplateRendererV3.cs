@@ -30,11 +30,10 @@ public static class SignatureTemplateRendererV3
         if (string.IsNullOrEmpty(signTime))
             signTime = DateTime.Now.ToString("HH:mm");
 
-        var tmpl = template;
-        var canvasW = (float)tmpl.CanvasWidth;
-        var canvasH = (float)tmpl.CanvasHeight;
-        var scaleX = (float)widthPx / canvasW;
-        var scaleY = (float)heightPx / canvasH;
+        var canvasW = (float)template.CanvasWidth;
+        var canvasH = (float)template.CanvasHeight;
+        var scaleX = widthPx / canvasW;
+        var scaleY = heightPx / canvasH;
         var minScale = Math.Min(scaleX, scaleY);
 
         using var bitmap = new SKBitmap(widthPx, heightPx, SKColorType.Rgba8888, SKAlphaType.Premul);
@@ -43,22 +42,20 @@ public static class SignatureTemplateRendererV3
         // Transparent background (necessary for overlay rendering)
         canvas.Clear(SKColors.Transparent);
 
-        var cornerRadiusPx = (float)tmpl.BorderRadius * minScale;
-
         // Outer contour radius
-        var outerCorner = cornerRadiusPx;
+        var outerCorner = (float)template.BorderRadius * minScale;
 
         // Frame border inset offset: half of border thickness
-        var frameBorderHalf = tmpl.BorderEnabled ? Math.Max(1f, (float)tmpl.BorderThickness * minScale) / 2f : 0f;
+        var frameBorderHalf = template.BorderEnabled ? Math.Max(1f, (float)template.BorderThickness * minScale) / 2f : 0f;
 
         var borderColor = SKColors.Black;
-        if (SKColor.TryParse(tmpl.BorderColorHex, out var bc)) borderColor = bc;
+        if (SKColor.TryParse(template.BorderColorHex, out var bc)) borderColor = bc;
 
         // Step 1: Solid background for entire outer rect
-        if (tmpl.BackgroundMode == FrameBackgroundMode.SolidColor)
+        if (template.BackgroundMode == FrameBackgroundMode.SolidColor)
         {
             var bgColor = SKColors.White;
-            if (SKColor.TryParse(tmpl.BackgroundColorHex, out var bgParsed)) bgColor = bgParsed;
+            if (SKColor.TryParse(template.BackgroundColorHex, out var bgParsed)) bgColor = bgParsed;
             using var bgFillPaint = new SKPaint { Color = bgColor, Style = SKPaintStyle.Fill, IsAntialias = true };
             // The fill is inset by half the stroke so its edge sits under the centre of the border
             // stroke, not beyond it.
@@ -68,13 +65,13 @@ public static class SignatureTemplateRendererV3
         }
 
         // Step 2: Border stroke (the actual frame contour)
-        if (tmpl.BorderEnabled)
+        if (template.BorderEnabled)
         {
             using var borderStrokePaint = new SKPaint
             {
                 Color = borderColor,
                 Style = SKPaintStyle.Stroke,
-                StrokeWidth = Math.Max(1f, (float)tmpl.BorderThickness * minScale),
+                StrokeWidth = Math.Max(1f, (float)template.BorderThickness * minScale),
                 IsAntialias = true,
             };
             var strokeInset = borderStrokePaint.StrokeWidth / 2f;
@@ -101,16 +98,16 @@ public static class SignatureTemplateRendererV3
         }
 
         // Render Image block
-        if (tmpl.ImageBlock.IsEnabled && !string.IsNullOrEmpty(tmpl.ImageBlock.ImagePath) && File.Exists(tmpl.ImageBlock.ImagePath))
+        if (template.ImageBlock.IsEnabled && !string.IsNullOrEmpty(template.ImageBlock.ImagePath) && File.Exists(template.ImageBlock.ImagePath))
         {
-            DrawImageBlock(canvas, tmpl.ImageBlock, scaleX, scaleY);
+            DrawImageBlock(canvas, template.ImageBlock, scaleX, scaleY);
         }
 
         // Render Paragraph block
-        if (tmpl.ParagraphBlock.IsEnabled && tmpl.ParagraphBlock.Runs.Count > 0)
+        if (template.ParagraphBlock.IsEnabled && template.ParagraphBlock.Runs.Count > 0)
         {
             DrawParagraphBlock(
-                canvas, tmpl.ParagraphBlock, scaleX, scaleY,
+                canvas, template.ParagraphBlock, scaleX, scaleY,
                 signerName, signDate, signTime);
         }
 
@@ -170,15 +167,13 @@ public static class SignatureTemplateRendererV3
         var bx = (float)block.X * scaleX;
         var by = (float)block.Y * scaleY;
         var bw = (float)block.Width * scaleX;
-        var bh = (float)block.Height * scaleY;
 
         // Build a flat list of lines with per-run formatting
         // Split runs by newlines to compute per-line baselines
         var lines = SplitRunsIntoLines(block.Runs);
 
         // Compute per-line heights from the largest font size in each line
-        float totalLineHeight = 0;
-        var lineLineHeights = new List<float>();
+        var lineHeights = new List<float>();
         foreach (var line in lines)
         {
             float maxFont = 0;
@@ -192,8 +187,7 @@ public static class SignatureTemplateRendererV3
             // with spacing 1.2 gives 21.6 px. An empty line takes the block's default size.
             if (line.Count == 0) maxFont = (float)block.DefaultFontSize * scaleY;
             float lineH = maxFont * (float)block.LineSpacing;
-            lineLineHeights.Add(lineH);
-            totalLineHeight += lineH;
+            lineHeights.Add(lineH);
         }
 
         // The first baseline is one default font size below the block top, not the first line's
@@ -203,7 +197,7 @@ public static class SignatureTemplateRendererV3
         for (int li = 0; li < lines.Count; li++)
         {
             var lineRuns = lines[li];
-            var lineH = li < lineLineHeights.Count ? lineLineHeights[li] : (float)block.DefaultFontSize * scaleY * (float)block.LineSpacing;
+            var lineH = li < lineHeights.Count ? lineHeights[li] : (float)block.DefaultFontSize * scaleY * (float)block.LineSpacing;
 
             // Compute total line width and draw with alignment
             float lineWidth = 0;
