@@ -200,7 +200,7 @@ namespace RenviNex.Services
                             return (false, "Le document PDF ne permet pas les modifications.");
                     }
 
-                    return (true, (string?)null);
+                    return (true, null);
                 }
                 catch (Exception ex) when (ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase))
                 {

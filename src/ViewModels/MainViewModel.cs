@@ -817,7 +817,7 @@ namespace RenviNex.ViewModels
             // The delta is subtracted because the screen Y axis points down and PDF Y points up.
             absY -= dyPts;
 
-            ApplyAbsoluteTRect(rect, absX, absY, pageW, pageH);
+            ApplyAbsoluteToRect(rect, absX, absY, pageW, pageH);
             OnPropertyChanged(nameof(CurrentSignatureRectangle));
         }
 
@@ -852,7 +852,7 @@ namespace RenviNex.ViewModels
             rect.Width = newW;
             rect.Height = newH;
 
-            ApplyAbsoluteTRect(rect, newAbsX, newAbsY, pageW, pageH);
+            ApplyAbsoluteToRect(rect, newAbsX, newAbsY, pageW, pageH);
             OnPropertyChanged(nameof(CurrentSignatureRectangle));
         }
 
@@ -957,7 +957,7 @@ namespace RenviNex.ViewModels
             rect.Width = wPts;
             rect.Height = hPts;
             
-            ApplyAbsoluteTRect(rect, absX, absY, pageWidthPts, pageHeightPts);
+            ApplyAbsoluteToRect(rect, absX, absY, pageWidthPts, pageHeightPts);
         }
 
         /// <summary>
@@ -965,7 +965,7 @@ namespace RenviNex.ViewModels
         /// on a 595 pt wide page, absX 400 and width 120 give OffsetX 75. Width and Height must be
         /// set before calling, because they enter the formula.
         /// </summary>
-        private static void ApplyAbsoluteTRect(SignatureRectangle rect, double absX, double absY, double pageW, double pageH)
+        private static void ApplyAbsoluteToRect(SignatureRectangle rect, double absX, double absY, double pageW, double pageH)
         {
             rect.OffsetX = rect.Anchor is AnchorCorner.BottomRight or AnchorCorner.TopRight
                 ? (pageW - absX - rect.Width) : absX;

@@ -76,10 +76,10 @@ public partial class NewsWindow : FluentWindow
                           "\n\n" + "Detail technique : " + ex.Message;
             // The dialog is queued on the dispatcher so that it shows after this window has
             // closed, and is not owned by it.
-            _ = Application.Current?.Dispatcher.BeginInvoke((Action)(() => FluentDialog.Info(
+            _ = Application.Current?.Dispatcher.BeginInvoke(() => FluentDialog.Info(
                 message,
                 "Nouveautes",
-                "OK")));
+                "OK"));
             Close();
         }
     }
