@@ -19,8 +19,6 @@ namespace RenviNex;
 /// </summary>
 public partial class MainWindow : FluentWindow
 {
-    private const double PtsToPixels = 96.0 / 72.0;
-
     private readonly MainViewModel _vm;
     private readonly App _app = (App)Application.Current;
     private readonly CertificateService _certificates = new();
@@ -63,7 +61,7 @@ public partial class MainWindow : FluentWindow
     {
         var layout = CurrentLayout();
         var rect = _vm.CurrentSignatureRectangle;
-        double scale = PtsToPixels * _vm.Zoom;
+        double scale = MainViewModel.PtsToPixels * _vm.Zoom;
         if (layout != null)
         {
             PageHost.Width = layout.WidthPts * scale;
@@ -123,7 +121,7 @@ public partial class MainWindow : FluentWindow
     {
         if (_dragStart is not { } start) return;
         var now = e.GetPosition(SignatureCanvas);
-        double toPts = 1 / (PtsToPixels * _vm.Zoom);
+        double toPts = 1 / (MainViewModel.PtsToPixels * _vm.Zoom);
         _dragStart = now;
         _vm.MoveSignature((now.X - start.X) * toPts, (now.Y - start.Y) * toPts);
     }

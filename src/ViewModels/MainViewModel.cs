@@ -34,7 +34,7 @@ namespace RenviNex.ViewModels
         private bool _isToastVisible;
         private int _toastVersion;
         private int _renderVersion;
-        private const double PtsToPixels = 96.0 / 72.0;
+        internal const double PtsToPixels = 96.0 / 72.0;
 
         public string AppVersion => AppConstants.Version;
 
